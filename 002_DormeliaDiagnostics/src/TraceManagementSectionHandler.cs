@@ -18,11 +18,21 @@ namespace Dormelia.Diagnostics
         #region IConfigurationSectionHandler
 
         /// <summary>
-        /// Called once by the configuration system when the section is first requested. The
-        /// returned manager is cached by the configuration system, which is why later reloads
-        /// change its settings in place rather than replacing it.
+        /// Called by the configuration system when the section is requested. The first manager
+        /// is kept here and returned on every later call, since not every configuration system
+        /// caches it, which is why later reloads change its settings in place rather than
+        /// replacing it.
         /// </summary>
         public object Create(object parent, object configContext, XmlNode section)
+        {
+            lock (typeof(TraceManagementSectionHandler))
+            {
+                if (_manager == null) _manager = CreateManager(section);
+                return _manager;
+            }
+        }
+
+        private TraceManager CreateManager(XmlNode section)
         {
             // We dont need the parent and configContext parameters.
 
@@ -437,6 +447,7 @@ namespace Dormelia.Diagnostics
             }
         }
 
+        private static TraceManager _manager = null;
         private FileSystemWatcher _watcher = null;
         private string _sectionRootNodeName = null;
 

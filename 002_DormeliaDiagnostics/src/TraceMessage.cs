@@ -62,6 +62,24 @@ namespace Dormelia.Diagnostics {
 			// up in this message.
 			_additionalInformation = additionalInfo;
 		}
+		/// <summary>
+		/// Reads back the fields GetObjectData wrote, so the message arrives whole across remoting.
+		/// </summary>
+		protected TraceMessage(SerializationInfo info, StreamingContext context) {
+			_version = info.GetInt32("version");
+			_messageID = (Guid) info.GetValue("messageID", typeof(Guid));
+			_machineName = info.GetString("machineName");
+			_timeStamp = info.GetDateTime("timeStamp");
+			_appDomainName = info.GetString("appDomainName");
+			_typeName = info.GetString("typeName");
+			_methodName = info.GetString("methodName");
+			_threadIdentity = info.GetString("threadIdentity");
+			_windowsIdentity = info.GetString("windowsIdentity");
+			_body = info.GetString("body");
+			_category = info.GetString("category");
+			_level = (TraceLevel) info.GetValue("level", typeof(TraceLevel));
+			_additionalInformation = (NameValueCollection) info.GetValue("additionalInformation", typeof(NameValueCollection));
+		}
 		#endregion
 		#region Public Methods
 		

@@ -194,7 +194,7 @@ namespace SharpPrivacy
 					if (args[2] == "-p")
 					{
 						password = args[3];
-						// When -o is given, this branch returns before args[6] is read. The -e
+						// When -o is given, this branch returns before the -e path is read. The -e
 						// path runs only when args[4] is something other than -o.
 						if (args[4] == "-o")
 						{
@@ -206,9 +206,9 @@ namespace SharpPrivacy
 							Console.WriteLine(s);
 							return;
 						} // check for signature sent if any
-						if (args[6] == "-e")
+						if (args[4] == "-e")
 						{
-							userID = args[7];
+							userID = args[5];
 							string s = 
 								library.FileSignatureVerify(passphrase,
 								userID);
@@ -470,7 +470,7 @@ namespace SharpPrivacy
 				else if (args[0] == "-rsubkey")
 				{
 					// revoke subkey
-					ulong primaryKeyID = (ulong)(Int64.Parse(args[1]));
+					ulong primaryKeyID = (ulong)(UInt64.Parse(args[1]));
 					OpenPGP.Messages.TransportableSecretKey secKey = 
 						(OpenPGP.Messages.TransportableSecretKey)
 						library.SecretRing.FindSecretKeysByID(args[2])[0];
@@ -609,7 +609,7 @@ namespace SharpPrivacy
 			Console.WriteLine("decrypt file: \t\t\t -d <file> -p <password> -o <fileOut>\n");
 			Console.WriteLine("verify file:  \t\t\t -v <file> -o <fileOut>\n");
 			Console.WriteLine("decrypt & verify file:  \t -dv <file> -p <password> -o <fileOut> -e <sigVerifyOut>\n");
-			Console.WriteLine("verify extern signature:  \t -dv <file> -e <signatureFile>\n");
+			Console.WriteLine("verify extern signature:  \t -dv <file> -p <password> -e <signatureFile>\n");
 			Console.WriteLine("list remote keys by userID: \t -f <userID>\n");
 			Console.WriteLine("get remote key by KeyID: \t -fd <PublicKeyID> <fileOut>\n");
 			Console.WriteLine("save key pair: \t\t\t -skp <PublicKeyID> <fileOut>\n");
@@ -619,10 +619,10 @@ namespace SharpPrivacy
 			Console.WriteLine("add userID: \t\t\t -adduid <userID> <email> <infos> <passphrase> \n\t\t\t\t <keyPrimaryUID> <isRevocable>\n");
 			Console.WriteLine("change primary UID: \t\t -cpuid <newPrimaryUID> <keyID> <passphrase>\n");
 			Console.WriteLine("revoke key: \t\t\t -rkey <keyPrimaryUID> <revokerPrimaryUID> \n\t\t\t\t <passphrase> <exportable>\n");
-			Console.WriteLine("revoke subkey: \t\t\t -rskey <decimalkeyID> <revokerPrimaryUID> \n\t\t\t\t <passphrase> <exportable>\n");
+			Console.WriteLine("revoke subkey: \t\t\t -rsubkey <decimalkeyID> <revokerPrimaryUID> \n\t\t\t\t <passphrase> <exportable>\n");
 			Console.WriteLine("revoke certificate: \t\t -rcert <keyPrimaryUID> <uidToRevoke> \n\t\t\t\t <revokerPrimaryUID> <passphrase> <exportable>\n");
 			Console.WriteLine("sign key: \t\t\t -sigk <keyPrimaryUID> <uidToSign> \n\t\t\t\t <signerPrimaryUID> <passphrase> <exportable> \n\t\t\t\t <expY> <expM> <expD> <isRevocable>\n");
-			Console.WriteLine("set trust: \t\t\t -st <PrimaryUIDKeyID> <keyPrimaryUID> \n\t\t\t\t <uidToTrust> <trusterKeyID> <passphrase> \n\t\t\t\t <trustLevel> <trustAmount>\n");
+			Console.WriteLine("set trust: \t\t\t -st <PrimaryUIDKeyID> \n\t\t\t\t <uidToTrust> <trusterKeyID> <passphrase> \n\t\t\t\t <trustLevel> <trustAmount>\n");
 			Console.WriteLine();
 			Console.WriteLine("----------------------------------------------------------------------------");
 		} //printUsage
