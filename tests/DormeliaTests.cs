@@ -121,7 +121,9 @@ namespace SecuBat.Tests
 			int port = ((IPEndPoint) probe.LocalEndpoint).Port;
 			probe.Stop();
 			StringBuilder printed = new StringBuilder();
-			using (Process server = TestHelper.Start(Path.Combine(TestHelper.Bin, "TraceServer.exe"), TestHelper.Bin, port.ToString()))
+			string app = TestHelper.CopyApp("TraceServer.exe", config => config.Replace("<configuration>",
+				"<configuration><appSettings><add key=\"dateTimeFormat\" value=\"yyyy-MM-dd\" /></appSettings>"));
+			using (Process server = TestHelper.Start(Path.Combine(app, "TraceServer.exe"), app, port.ToString()))
 			{
 				server.OutputDataReceived += (sender, e) => { lock (printed) printed.AppendLine(e.Data); };
 				server.BeginOutputReadLine();
@@ -139,6 +141,7 @@ namespace SecuBat.Tests
 				}
 			}
 			Assert.Contains("Level: 'Warning', Body: 'over remoting', Category: 'Tests', Type Name: 'Dormelia.Diagnostics.Example.Program'", printed.ToString());
+			Assert.Contains("Timestamp: '" + DateTime.Now.ToString("yyyy-MM-dd") + "'", printed.ToString());
 		}
 
 		[Fact]
@@ -166,7 +169,7 @@ namespace SecuBat.Tests
 		}
 
 		[Fact]
-		public void TraceMessageXmlReadsBackAndClearTextUsesTheDateFormat()
+		public void TraceMessageXmlReadsBackAndCopiesItsInformation()
 		{
 			NameValueCollection info = new NameValueCollection();
 			info["user"] = "alice";
@@ -184,7 +187,7 @@ namespace SecuBat.Tests
 			Assert.Equal(message.TimeStamp, read.TimeStamp);
 			Assert.Equal("alice", read.AdditionalInformation["user"]);
 
-			Assert.Contains("Timestamp: '2026-03-04', Additional Information: 'user: alice; '", message.ToClearTextString());
+			Assert.Contains("Additional Information: 'user: alice; '", message.ToClearTextString());
 			TraceMessage clone = (TraceMessage) message.Clone();
 			clone.AdditionalInformation["user"] = "bob";
 			Assert.Equal("alice", message.AdditionalInformation["user"]);
