@@ -17,12 +17,13 @@ namespace SecuBat.Tests
 			return Array.FindAll(Directory.GetFiles(Path.Combine(TestHelper.Services, "mail", "new")), f => File.ReadAllText(f).Contains(text));
 		}
 
-		private static string Query(string sql)
+		private static string Query(string sql, string name)
 		{
 			using (MySqlConnection connection = new MySqlConnection("Server=127.0.0.1;Port=3307;Database=secubat;User ID=secubat;Password=secubat"))
 			{
 				connection.Open();
 				MySqlCommand command = new MySqlCommand(sql, connection);
+				command.Parameters.AddWithValue("@name", name);
 				using (MySqlDataReader reader = command.ExecuteReader())
 				{
 					string rows = "";
@@ -80,6 +81,9 @@ namespace SecuBat.Tests
 			return TestHelper.Run(Path.Combine(app, "SecuBat.Notification.exe"), dir, "", package);
 		}
 
+		private const string Rows = "SELECT r.EndTime, n.Host, n.Recipients, n.Success, n.SendTime IS NULL, n.Error FROM ENotification n"
+			+ " JOIN ENotificationRun r ON r.ID = n.IDNotificationRun WHERE r.Name = @name ORDER BY n.IDAttack";
+
 		[Fact]
 		public void NotifierSendsSignedNoticesAndRecordsThem()
 		{
@@ -91,9 +95,9 @@ namespace SecuBat.Tests
 			int attack = new Random().Next(1000000, 2000000);
 			Notify(TestHelper.Bin, dir, attack, "http://shop.example.com/cart?id=1", "http://www.blog.example.org/post", "http://www.nowhere.example.net/");
 
-			Assert.Equal("NULL|shop.example.com|owner@shop.example.com;admin@shop.example.com|True|0\n"
-				+ "NULL|example.org|hostmaster@example.org|True|0\nNULL|example.net||False|1\n",
-				Query("SELECT r.EndTime, n.Host, n.Recipients, n.Success, n.SendTime IS NULL FROM ENotification n JOIN ENotificationRun r ON r.ID = n.IDNotificationRun WHERE r.Name = 'package-" + attack + ".xml' ORDER BY n.IDAttack"));
+			Assert.Equal("NULL|shop.example.com|owner@shop.example.com;admin@shop.example.com|True|0|\n"
+				+ "NULL|example.org|hostmaster@example.org|True|0|\nNULL|example.net||False|1|No mail address found for www.nowhere.example.net\n",
+				Query(Rows, "package-" + attack + ".xml"));
 			string home = TestHelper.NewFolder();
 			SharpPrivacyTests.Gpg(home, "--import", Path.Combine(dir, "pubring.asc"));
 			foreach (int id in new[] { attack, attack + 1 })
@@ -128,8 +132,11 @@ namespace SecuBat.Tests
 			{
 				string app = TestHelper.CopyApp("SecuBat.Notification.exe", config => config
 					.Replace("\"SendOnlySigned\" value=\"true\"", "\"SendOnlySigned\" value=\"" + sendOnlySigned + "\""));
-				Notify(app, TestHelper.NewFolder(), sendOnlySigned == "true" ? attack : attack + 1, "http://www.blog.example.org/");
+				string output = Notify(app, TestHelper.NewFolder(), sendOnlySigned == "true" ? attack : attack + 1, "http://www.blog.example.org/");
+				Assert.Equal(sendOnlySigned == "false", output.Contains("sent to hostmaster@example.org"));
 			}
+			Assert.Equal("NULL|example.org|hostmaster@example.org|False|1|The notice could not be signed and so was not sent\n", Query(Rows, "package-" + attack + ".xml"));
+			Assert.Equal("NULL|example.org|hostmaster@example.org|True|0|\n", Query(Rows, "package-" + (attack + 1) + ".xml"));
 			Assert.Empty(Mails("attack " + attack + " "));
 			Assert.DoesNotContain("BEGIN PGP", File.ReadAllText(Assert.Single(Mails("attack " + (attack + 1) + " "))));
 		}

@@ -49,12 +49,14 @@ namespace SecuBat.Notification
 				{
 					try
 					{
-						new SignedMail(recipients, "Security notice for " + host,
+						success = new SignedMail(recipients, "Security notice for " + host,
 							"A security scan found the attack " + item.AttackId + " on the page " + item.Url
 							+ " at " + item.AttackTime + ".", settings["PgpUserId"], settings["PgpPassphrase"])
 							.SignAndSend(Boolean.Parse(settings["SendOnlySigned"]));
-						success = true;
-						sendTime = DateTime.Now;
+						if (success)
+							sendTime = DateTime.Now;
+						else
+							error = "The notice could not be signed and so was not sent";
 					}
 					catch (Exception e)
 					{

@@ -65,14 +65,18 @@ namespace SecuBat.Notification
 		/// <summary>
 		/// Schickt eine signierte Nachricht ab. Wenn die Nachricht nicht signiert werden konnte,
 		/// wird falls sendOnlySigned falsch war, eine unsignierte gesendet.
+		/// Gibt zurück, ob die Nachricht gesendet wurde.
 		/// </summary>
-		public void SignAndSend(bool sendOnlySigned)
+		public bool SignAndSend(bool sendOnlySigned)
 		{
 			bool success = Sign(); 
 			// With sendOnlySigned false, a signing failure still sends the message unsigned.
 			if(!sendOnlySigned || success)
+			{
 				Send();
-
+				return true;
+			}
+			return false;
 		}
 
 		/// <summary>
