@@ -94,6 +94,10 @@ namespace SecuBat.Tests
 			Assert.Equal(2, report.Split(new[] { "Found subkey" }, StringSplitOptions.None).Length);
 			Assert.Contains("Invalid Signs: 0", report);
 			Assert.Contains("Key type 17 is not supported", Run("-genk", "1024", "pw", "Dave", "d@x", "", "2030", "1", "1", "true", "true", "17"));
+			string before = File.ReadAllText(Path.Combine(_dir, "pubring.asc"));
+			Assert.Contains("The expiration date " + new DateTime(2020, 1, 1) + " is not in the future",
+				Run("-genk", "1024", "oldpw", "Old", "old@example.com", "", "2020", "1", "1", "true", "true", "1"));
+			Assert.Equal(before, File.ReadAllText(Path.Combine(_dir, "pubring.asc")));
 		}
 
 		[Fact]
@@ -168,6 +172,10 @@ namespace SecuBat.Tests
 			Assert.Contains("Revoked: False", Run("-vk", "Bob", "X"));
 			Run("-rkey", "Bob", "Bob", "bobpw", "true");
 			Assert.Contains("Revoked: True", Run("-vk", "Bob", "X"));
+			string file = Path.Combine(_dir, "revoked.txt");
+			File.WriteAllText(file, "to a revoked key");
+			Assert.Contains("has no usable encryption key", Run("-e", "Bob", file));
+			Assert.False(File.Exists(file + ".asc"));
 		}
 
 		[Fact]

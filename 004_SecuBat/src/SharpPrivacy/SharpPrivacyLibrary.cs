@@ -205,6 +205,11 @@ namespace SharpPrivacy
 		public void EncryptFiles(string[] paths, TransportableSecretKey signingKey, ArrayList recipients, string passphrase,
 			bool encrypt, bool sign, bool embed)
 		{
+			// The recipients' keys are looked up before any file is written.
+			ArrayList encryptionKeys = new ArrayList();
+			if (encrypt)
+				foreach (TransportablePublicKey recipient in recipients)
+					encryptionKeys.Add(EncryptionKey(recipient));
 			foreach (string path in paths)
 			{
 				byte[] data = File.ReadAllBytes(path);
@@ -225,8 +230,8 @@ namespace SharpPrivacy
 					if (encrypt)
 					{
 						encrypter = new PgpEncryptedDataGenerator(SymmetricKeyAlgorithmTag.Aes256, true, Random);
-						foreach (TransportablePublicKey recipient in recipients)
-							encrypter.AddMethod(EncryptionKey(recipient));
+						foreach (PgpPublicKey key in encryptionKeys)
+							encrypter.AddMethod(key);
 						target = encrypter.Open(armor, new byte[1 << 16]);
 					}
 					PgpCompressedDataGenerator compressor = new PgpCompressedDataGenerator(CompressionAlgorithmTag.Zip);
@@ -372,14 +377,15 @@ namespace SharpPrivacy
 		}
 
 		/// <summary>
-		/// The newest encryption key of the recipient that is not revoked.
+		/// The newest encryption key of the recipient that is not revoked; a revoked primary key
+		/// revokes them all.
 		/// </summary>
 		private static PgpPublicKey EncryptionKey(TransportablePublicKey recipient)
 		{
 			PgpPublicKey found = null;
 			foreach (PgpPublicKey key in recipient.Ring.GetPublicKeys())
 			{
-				if (key.IsEncryptionKey && !key.IsRevoked())
+				if (key.IsEncryptionKey && !key.IsRevoked() && !recipient.Ring.GetPublicKey().IsRevoked())
 					found = key;
 			}
 			if (found == null)
@@ -477,7 +483,10 @@ namespace SharpPrivacy
 		private static long SecondsUntil(DateTime time)
 		{
 			// Counted from the current second, which is what a new key records as its creation.
-			return (long) Math.Ceiling((time.ToUniversalTime() - DateTime.UtcNow).TotalSeconds);
+			long seconds = (long) Math.Ceiling((time.ToUniversalTime() - DateTime.UtcNow).TotalSeconds);
+			if (seconds <= 0)
+				throw new Exception("The expiration date " + time + " is not in the future");
+			return seconds;
 		}
 
 		#endregion
