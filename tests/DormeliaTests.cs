@@ -193,6 +193,7 @@ namespace SecuBat.Tests
 			Assert.Equal("alice", message.AdditionalInformation["user"]);
 			Assert.Equal(typeof(TraceLevel), TraceMessage.GetItemType(TraceMessageItemType.Level));
 			Assert.Null(message.GetItem(TraceMessageItemType.None));
+			Assert.Contains("<AdditionalInformation />", new TraceMessage("body", "", null, TraceLevel.Error).ToXmlString());
 		}
 
 		[Fact]
@@ -241,8 +242,12 @@ namespace SecuBat.Tests
 				manager.Write(new TraceMessage("message", "", TraceLevel.Error));
 				Thread.Sleep(500);
 				manager.EndWork();
+				manager.StartWork();
+				manager.Write(new TraceMessage("restarted", "", TraceLevel.Error));
+				Thread.Sleep(500);
+				manager.EndWork();
 			}
-			Assert.Equal(new object[] { "message on on" }, RecordingPublisher.Published.ToArray());
+			Assert.Equal(new object[] { "message on on", "restarted on on" }, RecordingPublisher.Published.ToArray());
 		}
 
 		[Fact]

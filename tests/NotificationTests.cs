@@ -112,7 +112,7 @@ namespace SecuBat.Tests
 		}
 
 		[Fact]
-		public void EitherWhoisServiceAloneFindsTheAddresses()
+		public void EitherWhoisServiceAloneFindsTheAddressesAndNeitherFindsNone()
 		{
 			foreach (string unused in new[] { "UseServiceX", "UseSmartWhoIs" })
 			{
@@ -122,6 +122,9 @@ namespace SecuBat.Tests
 				Assert.Contains("sent to owner@shop.example.com;admin@shop.example.com",
 					Notify(app, TestHelper.NewFolder(), new Random().Next(1000000, 2000000), "http://shop.example.com/"));
 			}
+			string neither = TestHelper.CopyApp("SecuBat.Notification.exe", config => config.Replace("value=\"true\"", "value=\"false\""));
+			Assert.Contains("No mail address found for shop.example.com",
+				Notify(neither, TestHelper.NewFolder(), new Random().Next(1000000, 2000000), "http://shop.example.com/"));
 		}
 
 		[Fact]

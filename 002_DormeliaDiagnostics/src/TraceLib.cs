@@ -264,7 +264,10 @@ namespace Dormelia.Diagnostics
             // Determine Current Windows Identity Name
             try
             {
-                traceMsg.WindowsIdentityName = WindowsIdentity.GetCurrent().Name;
+                using (WindowsIdentity identity = WindowsIdentity.GetCurrent())
+                {
+                    traceMsg.WindowsIdentityName = identity.Name;
+                }
             }
             catch (System.Security.SecurityException) 
             { 

@@ -189,9 +189,8 @@ namespace Dormelia.Diagnostics
                         publisherWorker.StopProcessing();
                     }
                 }
-                // After stopping, the workers are gone. The new settings must be applied, which
-                // rebuilds the workers, before StartWork is called again, or no publisher receives
-                // messages.
+                // After stopping, the workers are gone. StartWork rebuilds them from the current
+                // settings, unless new settings have already done so.
                 _publishWorkers.Clear();
             }
             _isActive = false;
@@ -250,6 +249,8 @@ namespace Dormelia.Diagnostics
         public void StartWork()
         {
             if (_isActive) return;
+            // A thread cannot be started twice, so EndWork dropped the old workers.
+            if (_publishWorkers.Count == 0) InitializePublishWorkersFromSettings();
             
             PublisherWorker publisherWorker;
             foreach(DictionaryEntry worker in _publishWorkers)

@@ -406,8 +406,8 @@ namespace Dormelia.Diagnostics {
 			writer.WriteElementString("Level", _level.ToString());
 			writer.WriteStartElement("AdditionalInformation");
 			// A key holding several values is written once with its comma-joined value, and reads
-			// back as that single string.
-			foreach (string key in _additionalInformation.AllKeys) {
+			// back as that single string. A null collection gives an empty element.
+			if (_additionalInformation != null) foreach (string key in _additionalInformation.AllKeys) {
 				writer.WriteStartElement("Add");
 				writer.WriteAttributeString("key", key);
 				writer.WriteAttributeString("value", _additionalInformation[key]);

@@ -49,7 +49,7 @@ namespace SecuBat.Notification
 
 		private static ArrayList ExecuteQueries(string domain, bool useServiceX, bool useSmartWhoIs)
 		{
-			ArrayList mailadresses=null;
+			ArrayList mailadresses=new ArrayList();
 			// ServiceX results come first and SmartWhois adds only new addresses; both lists are
 			// lower-cased, so the check ignores case.
 			if(useServiceX && useSmartWhoIs)

@@ -32,17 +32,17 @@ namespace SecuBat.Notification
 			_msg.BodyFormat = MailFormat.Text; 
 			_msg.Priority = MailPriority.High; 
 			_msg.From = ConfigurationSettings.AppSettings["SenderMailAddress"];
-			_msg.Fields["http://schemas.microsoft.com/cdo/configuration/smtsperver"] = ConfigurationSettings.AppSettings["SmtpServer"];
+			_msg.Fields["http://schemas.microsoft.com/cdo/configuration/smtpserver"] = ConfigurationSettings.AppSettings["SmtpServer"];
 			_msg.Fields["http://schemas.microsoft.com/cdo/configuration/smtpserverport"] = ConfigurationSettings.AppSettings["SmtpServerPort"];
 			_msg.Fields["http://schemas.microsoft.com/cdo/configuration/sendusing"] = 2;
 			
 			// SMTP Authentifizierung setzen falls nicht anonym
 			string userName = ConfigurationSettings.AppSettings["SmtpUser"];
 			string passWord = ConfigurationSettings.AppSettings["SmtpPassword"];
-			string useAuth = ConfigurationSettings.AppSettings["SmtpUseAuth"].ToLower();
+			string useAuth = ConfigurationSettings.AppSettings["SmtpUseAuth"];
 			// Authentication fields are set only when user and password are both configured and
 			// SmtpUseAuth reads "true" in any case.
-			if(userName!=null && passWord!=null && useAuth=="true")
+			if(userName!=null && passWord!=null && useAuth!=null && useAuth.ToLower()=="true")
 			{
 				_msg.Fields["http://schemas.microsoft.com/cdo/configuration/smtpauthenticate"] = 1;
 				_msg.Fields["http://schemas.microsoft.com/cdo/configuration/sendusername"] = userName;
