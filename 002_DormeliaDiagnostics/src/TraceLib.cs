@@ -138,7 +138,7 @@ namespace Dormelia.Diagnostics
                     traceMsg.AdditionalInformation = additionalInfo;
                 }
 
-                IntializeEnvironmentInformation(ref traceMsg, additionalStackFrames);
+                InitializeEnvironmentInformation(ref traceMsg, additionalStackFrames);
                 InternalWrite(traceMsg);
             }
             catch (System.Exception ex)
@@ -180,7 +180,7 @@ namespace Dormelia.Diagnostics
         /// property is gathered in its own try block, so one failure does not stop the rest. A
         /// failure leaves a text from the resource file in place of the value.
         /// </summary>
-        private static void IntializeEnvironmentInformation(ref TraceMessage traceMsg, int additionalStackFrames)
+        private static void InitializeEnvironmentInformation(ref TraceMessage traceMsg, int additionalStackFrames)
         {
             int defaultFrameLevel = DEFAULT_STACK_FRAME_LEVEL;
 
@@ -314,7 +314,7 @@ namespace Dormelia.Diagnostics
         private const string TRACEMANAGEMENT_CONFIG_SECTION = "traceManagement";
         /// <summary>
         /// This is the number of library frames between the application caller and the StackTrace
-        /// taken in IntializeEnvironmentInformation. Adding or removing a call layer in that chain
+        /// taken in InitializeEnvironmentInformation. Adding or removing a call layer in that chain
         /// requires changing this value.
         /// </summary>
         private const int DEFAULT_STACK_FRAME_LEVEL = 3;

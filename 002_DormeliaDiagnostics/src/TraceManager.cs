@@ -149,7 +149,7 @@ namespace Dormelia.Diagnostics
         public TraceSettings TraceSettings
         {
             get { return _traceSettings; }
-            set { UpdateSettigs(value); }
+            set { UpdateSettings(value); }
         }
 
         /// <summary>
@@ -234,7 +234,7 @@ namespace Dormelia.Diagnostics
         /// <summary>
         /// Updates settgings, if update is not being processed.
         /// </summary>
-        private void UpdateSettigs(TraceSettings NewTraceSettings)
+        private void UpdateSettings(TraceSettings NewTraceSettings)
         {
             // Settings cannot be changed while the manager is running. The caller must call
             // EndWork first, as OnConfigChanged does, or the assignment is silently ignored.

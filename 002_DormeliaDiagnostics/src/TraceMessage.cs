@@ -22,7 +22,7 @@ namespace Dormelia.Diagnostics {
 		/// Placeholders {0} to {11} must stay in step with the argument order in ToClearTextString.
 		/// </summary>
 		private const string TRACEMESSAGE_MESSAGE_CLEARTEXT_STRUCT = "ID: '{0}', Level: '{1}', Body: '{2}', Category: '{3}', Type Name: '{4}', Method Name: '{5}', Machine Name: '{6}', App Domain Name: '{7}', Thread Identity: '{8}', Windows Identity: '{9}', Timestamp: '{10}', Additional Information: '{11}'";
-		private const string TRACEMESSAGE_ADDITONALINFO_CLEARTEXT_STRUCT = "{0}: {1}; ";
+		private const string TRACEMESSAGE_ADDITIONALINFO_CLEARTEXT_STRUCT = "{0}: {1}; ";
 		private int _version = 1;
 		private string _body = "";
 		private string _category = "";
@@ -178,7 +178,7 @@ namespace Dormelia.Diagnostics {
 			if ( _additionalInformation != null ) {
 				foreach(string key in _additionalInformation.Keys) {
 					// Each pair becomes "key: value; ", e.g. keys a=1 and b=2 give "a: 1; b: 2; ".
-					sb.AppendFormat(CultureInfo.InvariantCulture, TRACEMESSAGE_ADDITONALINFO_CLEARTEXT_STRUCT, key, _additionalInformation[key]);
+					sb.AppendFormat(CultureInfo.InvariantCulture, TRACEMESSAGE_ADDITIONALINFO_CLEARTEXT_STRUCT, key, _additionalInformation[key]);
 				}
 			}
 
@@ -209,20 +209,20 @@ namespace Dormelia.Diagnostics {
 			// Element names are matched case-sensitively. An unknown name maps to null, hits no
 			// case and falls to reader.Read() below, which steps past its start tag only, so its
 			// children are still visited.
-			Hashtable _elements = new Hashtable(28, 0.5F);
-			_elements.Add("Version", 0);
-			_elements.Add("MessageID", 1);
-			_elements.Add("Body", 2);
-			_elements.Add("Category", 3);
-			_elements.Add("TypeName", 4);
-			_elements.Add("MethodName",5);
-			_elements.Add("MachineName", 6);
-			_elements.Add("AppDomainName", 7);
-			_elements.Add("ThreadIdentity", 8);
-			_elements.Add("WindowsIdentity", 9);
-			_elements.Add("TimeStamp", 10);
-			_elements.Add("Level", 11);
-			_elements.Add("AdditionalInformation", 12);
+			Hashtable elements = new Hashtable(28, 0.5F);
+			elements.Add("Version", 0);
+			elements.Add("MessageID", 1);
+			elements.Add("Body", 2);
+			elements.Add("Category", 3);
+			elements.Add("TypeName", 4);
+			elements.Add("MethodName",5);
+			elements.Add("MachineName", 6);
+			elements.Add("AppDomainName", 7);
+			elements.Add("ThreadIdentity", 8);
+			elements.Add("WindowsIdentity", 9);
+			elements.Add("TimeStamp", 10);
+			elements.Add("Level", 11);
+			elements.Add("AdditionalInformation", 12);
 
 			// Elements may come in any order. The loop ends after consuming the closing
 			// TraceMessage tag, or at end of input.
@@ -236,7 +236,7 @@ namespace Dormelia.Diagnostics {
 					continue;
 				}
 				string readerName = reader.Name;
-				switch(_elements[readerName]) {
+				switch(elements[readerName]) {
 					case 0: // Version
 						_version = XmlConvert.ToInt32(reader.ReadElementString("Version"));
 						// ReadElementString has already moved past the element, so a further Read

@@ -5,15 +5,15 @@ namespace Dormelia.Diagnostics {
 		/// <summary>
 		/// Adding a type that is already present replaces its level.
 		/// </summary>
-		public void AddType(string typeNname, TraceLevel level) {
-			if ( _types.Contains(typeNname) ) {
-				_types[typeNname] = level;
+		public void AddType(string typeName, TraceLevel level) {
+			if ( _types.Contains(typeName) ) {
+				_types[typeName] = level;
 			} else {
-				_types.Add(typeNname, level);
+				_types.Add(typeName, level);
 			}
 		}
-		public bool ContainsType(string typeNname) {
-			return _types.Contains(typeNname);
+		public bool ContainsType(string typeName) {
+			return _types.Contains(typeName);
 		}
 		/// <summary>
 		/// Off never publishes. An exact type entry wins over "*", even when that entry is Off. A

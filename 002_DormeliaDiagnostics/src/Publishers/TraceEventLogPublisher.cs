@@ -12,7 +12,7 @@ namespace Dormelia.Diagnostics.Publishers
     /// </summary>
     public class TraceEventLogPublisher : ITracePublisher
     {
-        private const string TRACEVENTLOG_PUBLISHER_SETTING_FILENAME = "source";
+        private const string TRACEEVENTLOG_PUBLISHER_SETTING_SOURCE = "source";
 
         public TraceEventLogPublisher() {}
 
@@ -28,7 +28,7 @@ namespace Dormelia.Diagnostics.Publishers
                 
                 // "source" comes from an extra attribute on the publisher element in the
                 // configuration file.
-                string source = configSettings[TRACEVENTLOG_PUBLISHER_SETTING_FILENAME];
+                string source = configSettings[TRACEEVENTLOG_PUBLISHER_SETTING_SOURCE];
             
                 if (source == null) return;
 

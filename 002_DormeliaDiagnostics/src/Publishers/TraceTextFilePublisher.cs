@@ -100,7 +100,7 @@ namespace Dormelia.Diagnostics.Publishers {
 					}
 					FileInfo fi = new FileInfo(fileName);
 					Directory.CreateDirectory(fi.DirectoryName);
-					if ((int) rollMode != (int) RollOverMode.None) {
+					if (rollMode != RollOverMode.None) {
 						// The size is checked before appending, so a file can pass the limit by
 						// one message.
 						if ( IsRollOverNeeded(fileName, rollOverSize) ) {
@@ -194,9 +194,8 @@ namespace Dormelia.Diagnostics.Publishers {
 				if (rollOverSize > 0) {
 					FileInfo fi = new FileInfo(fileName);
 					if (fi.Exists) {
-						FileInfo info2 = new FileInfo(fileName);
 						// Strictly greater, so a file of exactly rollOverSize bytes is kept.
-						if (info2.Length > rollOverSize) {
+						if (fi.Length > rollOverSize) {
 							retVal = true;
 						}
 					}
