@@ -70,7 +70,7 @@ namespace ldapKeyFinder
         public static extern int ldap_value_free(IntPtr vals);
 
         [DllImport("wldap32.dll", CallingConvention = CallingConvention.Cdecl)]
-        public static extern void ber_free(IntPtr ber, int dunno);
+        public static extern void ber_free(IntPtr ber, int freebuf);
     }
 
     public class KeyFinder
