@@ -153,20 +153,15 @@ namespace SecuBat.Notification
 			{
 				// Parameter in String verwandeln
 				string parBuffer="";
-				string key;
-				string val;
-				foreach(string strKey in parameters.Keys)
+				foreach(string key in parameters.Keys)
 				{
-					key = strKey;
-					val = parameters[strKey];
 					if(parBuffer.Length>0)
 						parBuffer += "&";
-					parBuffer += key + "=" + HttpUtility.UrlEncode(val); 
+					parBuffer += key + "=" + HttpUtility.UrlEncode(parameters[key]); 
 				}
 				
 				// Erstelle HttpWebRequest und poste Parameter dorthin
-				HttpWebRequest request = null;
-				request = (HttpWebRequest)WebRequest.Create(actionAddress);  
+				HttpWebRequest request = (HttpWebRequest)WebRequest.Create(actionAddress);  
 					request.Method = "POST";  
 					request.ContentType = "application/x-www-form-urlencoded";
 				
@@ -188,7 +183,7 @@ namespace SecuBat.Notification
 				// Hole Antwort 
 				using(HttpWebResponse response = (HttpWebResponse) request.GetResponse())
 				{
-					Encoding enc = System.Text.Encoding.GetEncoding(1252);
+					Encoding enc = Encoding.GetEncoding(1252);
 					using(StreamReader loResponseStream = new StreamReader(response.GetResponseStream(),enc))
 					{
 						text = loResponseStream.ReadToEnd();

@@ -90,14 +90,14 @@ namespace SecuBat.Notification
 			{
 				// An empty key search throws on [0]; the catch turns that into a false return and
 				// leaves the body unchanged.
-				TransportableSecretKey _secretkey = (TransportableSecretKey) spLib.SecretRing.FindSecretKeysByID(_pgpUserId)[0];
+				TransportableSecretKey secretKey = (TransportableSecretKey) spLib.SecretRing.FindSecretKeysByID(_pgpUserId)[0];
 
 				// The right-hand side is evaluated before the assignment, so ClearTextSign signs
 				// the original body, which is then wrapped in the armored header.
 				_msg.Body = "-----BEGIN PGP SIGNED MESSAGE-----" + Environment.NewLine
 					+ "Hash: SHA1" + Environment.NewLine + Environment.NewLine
 					+ _msg.Body + Environment.NewLine
-					+ spLib.ClearTextSign(_msg.Body, _secretkey, _pgpPassphrase, false);
+					+ spLib.ClearTextSign(_msg.Body, secretKey, _pgpPassphrase, false);
 			}
 			catch(Exception e)
 			{
