@@ -73,16 +73,16 @@ namespace SharpPrivacy
 				// Each command reads fixed positions in args. A missing argument throws
 				// IndexOutOfRangeException, and the outer catch turns that into an error message
 				// and the usage text.
-				ArrayList toRecipientsKeyIDs = null;
+				ArrayList toRecipientsKeys = null;
 				OpenPGP.Messages.TransportablePublicKey 
 					toRecipientsPublicKey = null;
 				OpenPGP.Messages.TransportableSecretKey 
 					fromSigningSecretKey = null;
 				// Only one file is ever processed. Every branch puts its file path into paths[0].
 				String[] paths = new String[1]; //just one file...
-				String passphrase = "";
+				String fileName = "";
 				String password = ""; //empty if nothing is inserted
-				String userID = "";
+				String secondFile = "";
 				
 				if (args[0] == "-e")
 				{
@@ -100,8 +100,8 @@ namespace SharpPrivacy
 					{
 						throw new Exception("Chiave pubblica non trovata");
 					}
-					toRecipientsKeyIDs = new ArrayList();
-					toRecipientsKeyIDs.Add(toRecipientsPublicKey);
+					toRecipientsKeys = new ArrayList();
+					toRecipientsKeys.Add(toRecipientsPublicKey);
 					// check if file has to be signed too
 					if (args[2] == "-s")
 					{
@@ -122,23 +122,21 @@ namespace SharpPrivacy
 							// retrieve passphrase
 							password = args[5];
 						} // password sent
-						// In this branch the variable named passphrase holds the file path, not a
-						// secret. The secret is in password.
-						passphrase = args[6];
-						paths[0] = passphrase;
+						fileName = args[6];
+						paths[0] = fileName;
 						library.EncryptFiles(paths, 
 							fromSigningSecretKey, 
-							toRecipientsKeyIDs,
+							toRecipientsKeys,
 							password, true, true, true);
 						return;
 					}else{ // we're only encripting
 						// Without -s, args[2] is the file path. fromSigningSecretKey stays null,
 						// and the sign flag below is false.
-						passphrase = args[2];
-						paths[0] = passphrase;
+						fileName = args[2];
+						paths[0] = fileName;
 						library.EncryptFiles(paths, 
 							fromSigningSecretKey, 
-							toRecipientsKeyIDs,
+							toRecipientsKeys,
 							"", true, false, true);
 						return;
 					} // end check if message has to be signed or not
@@ -161,17 +159,17 @@ namespace SharpPrivacy
 						// retrieve passphrase
 						password = args[3];
 					} // password sent
-					passphrase = args[4];
-						paths[0] = passphrase;
+					fileName = args[4];
+						paths[0] = fileName;
 						library.EncryptFiles(paths, 
 							fromSigningSecretKey, 
-							toRecipientsKeyIDs,
+							toRecipientsKeys,
 							password, false, true,
 							Boolean.Parse(args[5]));
 					return;
 				} else if (args[0] == "-d")
 				{
-					passphrase = args[1]; //reading file to process
+					fileName = args[1]; //reading file to process
 					// If -p or -o is not at the expected position, no return is reached. Control
 					// falls through to the invalid-option message below.
 					if (args[2] == "-p")
@@ -179,18 +177,18 @@ namespace SharpPrivacy
 						password = args[3];
 						if (args[4] == "-o")
 						{
-							userID = args[5];
+							secondFile = args[5];
 							string s = 
-								library.DecryptAndVerifyFile(passphrase,
+								library.DecryptAndVerifyFile(fileName,
 																password,
-																userID);
+																secondFile);
 							Console.WriteLine(s);
 							return;
 						} // if
 					} // if
 				} else if (args[0] == "-dv")
 				{
-					passphrase = args[1]; //reading file to process
+					fileName = args[1]; //reading file to process
 					if (args[2] == "-p")
 					{
 						password = args[3];
@@ -198,37 +196,37 @@ namespace SharpPrivacy
 						// path runs only when args[4] is something other than -o.
 						if (args[4] == "-o")
 						{
-							userID = args[5];
+							secondFile = args[5];
 							string s = 
-								library.DecryptAndVerifyFile(passphrase,
+								library.DecryptAndVerifyFile(fileName,
 								password,
-								userID);
+								secondFile);
 							Console.WriteLine(s);
 							return;
 						} // check for signature sent if any
 						if (args[4] == "-e")
 						{
-							userID = args[5];
+							secondFile = args[5];
 							string s = 
-								library.FileSignatureVerify(passphrase,
-								userID);
+								library.FileSignatureVerify(fileName,
+								secondFile);
 							Console.WriteLine(s);
 							return;
 						} // end external signature verify path
 					} // if
 				}else if (args[0] == "-v")
 				{
-					passphrase = args[1]; //reading file to process
+					fileName = args[1]; //reading file to process
 					// The password is passed as an empty string because only a signature is
 					// checked here.
 					if (args[2] == "-o")
 					{
 						//only signature (no password is needed)
-						userID = args[3];
+						secondFile = args[3];
 						string s = 
-							library.DecryptAndVerifyFile(passphrase,
+							library.DecryptAndVerifyFile(fileName,
 							"",
-							userID);
+							secondFile);
 						Console.WriteLine(s);
 						return;
 					} // if
@@ -253,12 +251,12 @@ namespace SharpPrivacy
 				{
 					// retrieve remote public key by key Id
 					string keyID = args[1];
-					passphrase = args[2];
+					fileName = args[2];
 					string keyRetrieved = library.PublicRing.FindRemotePublicKeyByKeyID(keyID);
 					// FileMode.Create overwrites any existing file. BinaryWriter.Write(string)
 					// writes a length prefix before the UTF-8 text, so the file does not start
 					// with the key text itself.
-					FileStream destFile = new FileStream(passphrase, FileMode.Create);
+					FileStream destFile = new FileStream(fileName, FileMode.Create);
 					BinaryWriter destStream = new BinaryWriter(destFile);
 					destStream.Write(keyRetrieved);
 					destStream.Close();
@@ -308,17 +306,17 @@ namespace SharpPrivacy
 									// Records whether a trust subpacket was found in the hashed
 									// area. The unhashed area is only searched when the hashed
 									// area has none.
-									bool buf = false;
+									bool trustFound = false;
 									foreach (OpenPGP.SignatureSubPacket sppHashed in sp.HashedSubPackets)
 									{
 										if (sppHashed.Type == OpenPGP.SignatureSubPacketTypes.TrustSignature)
 										{
 											Console.Write("Trust level: " + sppHashed.TrustLevel
 												+ " Trust Amount: " + sppHashed.TrustAmount);
-											buf = true;
+											trustFound = true;
 										}
 									}
-									if (!buf)
+									if (!trustFound)
 									{
 										// scan unhashed packets
 										foreach (OpenPGP.SignatureSubPacket sppUnhashed in sp.UnhashedSubPackets)
@@ -327,7 +325,7 @@ namespace SharpPrivacy
 											{
 												Console.Write("Trust level: " + sppUnhashed.TrustLevel
 													+ " Trust Amount: " + sppUnhashed.TrustAmount);
-												buf = true;
+												trustFound = true;
 											}
 										}
 									}
@@ -374,18 +372,18 @@ namespace SharpPrivacy
 							}
 							else if (invalidSigns[i] is OpenPGP.Messages.CertifiedPublicSubkey)
 							{
-								OpenPGP.Messages.CertifiedPublicSubkey cUid = 
+								OpenPGP.Messages.CertifiedPublicSubkey cSubkey = 
 									(OpenPGP.Messages.CertifiedPublicSubkey)invalidSigns[i];
 								// If the binding signature cannot be read, the subkey is reported
 								// as revoked.
 								try
 								{
-									Console.WriteLine("Invalid Subkey: " + cUid.Subkey.KeyID.ToString(formatKeyID).ToUpper() + " "
-										+ cUid.KeyBindingSignature.SignatureStatus);
+									Console.WriteLine("Invalid Subkey: " + cSubkey.Subkey.KeyID.ToString(formatKeyID).ToUpper() + " "
+										+ cSubkey.KeyBindingSignature.SignatureStatus);
 								}
 								catch (Exception)
 								{
-									Console.WriteLine("Invalid Subkey: " + cUid.Subkey.KeyID.ToString(formatKeyID).ToUpper() + " Revoked");
+									Console.WriteLine("Invalid Subkey: " + cSubkey.Subkey.KeyID.ToString(formatKeyID).ToUpper() + " Revoked");
 								}
 							}
 						} // end for each invalid signature
@@ -470,11 +468,11 @@ namespace SharpPrivacy
 				else if (args[0] == "-rsubkey")
 				{
 					// revoke subkey
-					ulong primaryKeyID = (ulong)(UInt64.Parse(args[1]));
+					ulong subkeyID = UInt64.Parse(args[1]);
 					OpenPGP.Messages.TransportableSecretKey secKey = 
 						(OpenPGP.Messages.TransportableSecretKey)
 						library.SecretRing.FindSecretKeysByID(args[2])[0];
-					library.RevokeSubKey(primaryKeyID, secKey, //revoker
+					library.RevokeSubKey(subkeyID, secKey, //revoker
 						args[3], Boolean.Parse(args[4]));
 					library.PublicRing.Save();
 					library.SecretRing.Save();
@@ -566,7 +564,7 @@ namespace SharpPrivacy
 					if (pubKey != null)
 					{
 						library.PublicRing.Save(args[2]+"_public.asc", pubKey.PrimaryKey.KeyID);
-					} // end if keyringzzz
+					} // end if pubring
 					if (secKey != null)
 					{
 						library.SecretRing.Save(args[2]+"_secret.asc", secKey.PrimaryKey.PublicKey.KeyID);
