@@ -25,7 +25,7 @@ mariadbd --user=root --datadir="$run/db" --socket="$run/mariadb.sock" --port=330
 for i in $(seq 30); do [ -S "$run/mariadb.sock" ] && break; sleep 1; done
 mariadb --socket="$run/mariadb.sock" -uroot -e "CREATE DATABASE secubat;
 	CREATE USER secubat@'%' IDENTIFIED BY 'secubat'; GRANT ALL ON secubat.* TO secubat@'%';"
-mariadb --socket="$run/mariadb.sock" -uroot secubat < "$here/004_SecuBat/src/SecuBat/Notification/NotificationSchema.sql"
+mariadb --socket="$run/mariadb.sock" -uroot secubat < "$here/SecuBat/src/SecuBat/Notification/NotificationSchema.sql"
 
 /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:2525 -c aiosmtpd.handlers.Mailbox "$run/mail" >"$run/smtp.log" 2>&1 &
 echo $! > "$run/smtp.pid"
